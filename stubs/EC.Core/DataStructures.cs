@@ -7,20 +7,17 @@ using System.Collections.Specialized;
 namespace EC.Core.DataStructures
 {
 	/// <summary>
-	/// Keys by name, each held as its bytes, in the order they were added.
+	/// Entries by name, in the order they were added. A name already held keeps its entry.
 	/// </summary>
-	public class KeysCollection
+	public abstract class NamedCollection
 	{
-		private ListDictionary items = new ListDictionary();
+		protected ListDictionary items = new ListDictionary();
 
-		/// <summary>
-		/// Adds the key under the name. A name already held keeps the key it holds.
-		/// </summary>
-		public void Add(string name, byte[] key)
+		protected void add(string name, object entry)
 		{
 			if(!items.Contains(name))
 			{
-				items.Add(name, key);
+				items.Add(name, entry);
 			}
 		}
 		public bool Contains(string name)
@@ -32,18 +29,11 @@ namespace EC.Core.DataStructures
 			get {return items.Count;}
 		}
 		/// <summary>
-		/// The names of the keys.
+		/// The names of the entries.
 		/// </summary>
 		public ICollection Keys
 		{
 			get {return items.Keys;}
-		}
-		/// <summary>
-		/// The key held under the name, or null when there is none.
-		/// </summary>
-		public byte[] this[string name]
-		{
-			get {return (byte[])items[name];}
 		}
 		public void Clear()
 		{
@@ -52,36 +42,31 @@ namespace EC.Core.DataStructures
 	}
 
 	/// <summary>
-	/// Hash texts by name, in the order they were added.
+	/// Keys by name, each held as its bytes.
 	/// </summary>
-	public class HashesCollection
+	public class KeysCollection : NamedCollection
 	{
-		private ListDictionary items = new ListDictionary();
-
+		public void Add(string name, byte[] key)
+		{
+			add(name, key);
+		}
 		/// <summary>
-		/// Adds the hash under the name. A name already held keeps the hash it holds.
+		/// The key held under the name, or null when there is none.
 		/// </summary>
+		public byte[] this[string name]
+		{
+			get {return (byte[])items[name];}
+		}
+	}
+
+	/// <summary>
+	/// Hash texts by name.
+	/// </summary>
+	public class HashesCollection : NamedCollection
+	{
 		public void Add(string name, string hash)
 		{
-			if(!items.Contains(name))
-			{
-				items.Add(name, hash);
-			}
-		}
-		public bool Contains(string name)
-		{
-			return items.Contains(name);
-		}
-		public int Count
-		{
-			get {return items.Count;}
-		}
-		/// <summary>
-		/// The names of the hashes.
-		/// </summary>
-		public ICollection Keys
-		{
-			get {return items.Keys;}
+			add(name, hash);
 		}
 		/// <summary>
 		/// The hash held under the name, or null when there is none.
@@ -89,10 +74,6 @@ namespace EC.Core.DataStructures
 		public string this[string name]
 		{
 			get {return (string)items[name];}
-		}
-		public void Clear()
-		{
-			items.Clear();
 		}
 	}
 }
