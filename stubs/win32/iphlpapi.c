@@ -27,9 +27,7 @@ static void put32(unsigned char *record, int offset, uint32_t value)
  */
 int GetAdaptersInfo(unsigned char *buffer, int32_t *size)
 {
-	struct ifaddrs *list, *it;
-	struct sockaddr_ll *links[256];
-	const char *names[256];
+	struct ifaddrs *list, *it, *entries[256];
 	int count = 0, i, j, needed;
 
 	if(getifaddrs(&list) != 0)
@@ -40,21 +38,18 @@ int GetAdaptersInfo(unsigned char *buffer, int32_t *size)
 	{
 		if(it->ifa_addr != NULL && it->ifa_addr->sa_family == AF_PACKET)
 		{
-			links[count] = (struct sockaddr_ll *)it->ifa_addr;
-			names[count++] = it->ifa_name;
+			entries[count++] = it;
 		}
 	}
-	/* Sort the names along with the addresses: a plain insertion sort by index. */
+	/* A plain insertion sort by interface index. */
 	for(i = 1; i < count; i++)
 	{
-		for(j = i; j > 0 && links[j - 1]->sll_ifindex > links[j]->sll_ifindex; j--)
+		for(j = i; j > 0 && ((struct sockaddr_ll *)entries[j - 1]->ifa_addr)->sll_ifindex
+			> ((struct sockaddr_ll *)entries[j]->ifa_addr)->sll_ifindex; j--)
 		{
-			struct sockaddr_ll *l = links[j];
-			const char *n = names[j];
-			links[j] = links[j - 1];
-			names[j] = names[j - 1];
-			links[j - 1] = l;
-			names[j - 1] = n;
+			it = entries[j];
+			entries[j] = entries[j - 1];
+			entries[j - 1] = it;
 		}
 	}
 	needed = count * RECORD_SIZE;
@@ -73,12 +68,13 @@ int GetAdaptersInfo(unsigned char *buffer, int32_t *size)
 	for(i = 0; i < count; i++)
 	{
 		unsigned char *record = buffer + i * RECORD_SIZE;
-		struct sockaddr_ll *l = links[i];
+		struct sockaddr_ll *l = (struct sockaddr_ll *)entries[i]->ifa_addr;
+		uint32_t length = l->sll_halen > 8 ? 8 : l->sll_halen;
 		put32(record, 0, i + 1 < count ? (uint32_t)(uintptr_t)(record + RECORD_SIZE) : 0);
-		strncpy((char *)record + 8, names[i], 259);
-		strncpy((char *)record + 268, names[i], 131);
-		put32(record, 400, l->sll_halen > 8 ? 8 : l->sll_halen);
-		memcpy(record + 404, l->sll_addr, l->sll_halen > 8 ? 8 : l->sll_halen);
+		strncpy((char *)record + 8, entries[i]->ifa_name, 259);
+		strncpy((char *)record + 268, entries[i]->ifa_name, 131);
+		put32(record, 400, length);
+		memcpy(record + 404, l->sll_addr, length);
 		put32(record, 412, (uint32_t)l->sll_ifindex);
 		put32(record, 416, l->sll_hatype == ARPHRD_ETHER ? 6 : l->sll_hatype == ARPHRD_LOOPBACK ? 24 : 1);
 	}
