@@ -143,17 +143,19 @@ namespace CyreZo
 					}
 					if(flag)
 					{
+						// A file that is there but loads in neither form makes Open throw, and is
+						// not replaced.
 						try
 						{
 							loadDefaultCollections(pathOfCollections, true);
 						}
-						catch
+						catch(System.IO.FileNotFoundException)
 						{
 							flag = true;
 						}
 					}
 
-					// Defaults are added when both loads failed, or when the logs key or the
+					// Defaults are added when there is no file yet, or when the logs key or the
 					// machine-id hash is absent. After that the collections are always rewritten
 					// encrypted, so a plain file becomes encrypted from then on.
 					if(flag 

@@ -61,17 +61,18 @@ namespace CyreZo.Tests
 		}
 
 		[Fact]
-		public void OpenOfAFileEncryptedOnAnotherMachineStartsAnew()
+		public void OpenOfAFileEncryptedOnAnotherMachineThrowsAndKeepsIt()
 		{
 			string path = Path.Combine(folder, "collections.dat");
 			KeysCollection otherKeys = new KeysCollection();
 			otherKeys.Add(EncDecHandler.STR_KEY_FOR_LOGS, new byte[32]);
 			new KeysHandler(Encoding.ASCII.GetBytes("OTHER-MACHINE")).SaveLocalEncryptedCollections(path, otherKeys, new HashesCollection());
+			byte[] written = File.ReadAllBytes(path);
 			EncDecHandler encDec = newHandler();
-			encDec.Open(path);
 
-			Assert.NotEqual(new byte[32], encDec.Handler.Keys[EncDecHandler.STR_KEY_FOR_LOGS]);
-			Assert.True(encDec.Handler.Hashes.Contains(EncDecHandler.STR_HASH_OF_MACHINEID));
+			Assert.ThrowsAny<Exception>(() => encDec.Open(path));
+			Assert.False(encDec.IsOpen);
+			Assert.Equal(written, File.ReadAllBytes(path));
 		}
 
 		[Fact]
