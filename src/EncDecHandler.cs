@@ -122,6 +122,10 @@ namespace CyreZo
 				{			
 					bool flag = false;
 
+					if(handler == null)
+					{
+						handler = new KeysHandler(getEntropy());
+					}
 					if(handler.Keys == null)
 					{
 						handler.Keys = new KeysCollection();
@@ -209,7 +213,7 @@ namespace CyreZo
 			try
 			{
 				Monitor.Enter(this);
-				// Close clears and drops the handler but leaves opened true.
+				// Close clears and drops the handler, and the next Open builds a new one.
 				if(handler != null && opened)
 				{
 					if(handler.Keys != null)
@@ -223,6 +227,7 @@ namespace CyreZo
 					handler.Keys = null;
 					handler.Hashes = null;
 					handler = null;
+					opened = false;
 				}
 			}
 			catch(Exception)

@@ -140,17 +140,24 @@ namespace CyreZo.Tests
 		}
 
 		[Fact]
-		public void CloseClearsTheCollectionsAndDropsTheHandler()
+		public void CloseClearsTheCollectionsAndOpenLoadsThemAgain()
 		{
+			string path = Path.Combine(folder, "collections.dat");
 			EncDecHandler encDec = newHandler();
-			encDec.Open(Path.Combine(folder, "collections.dat"));
+			encDec.Open(path);
 			KeysCollection keys = encDec.Handler.Keys;
 			HashesCollection hashes = encDec.Handler.Hashes;
+			byte[] logsKey = keys[EncDecHandler.STR_KEY_FOR_LOGS];
 			encDec.Close();
 
 			Assert.Equal(0, keys.Count);
 			Assert.Equal(0, hashes.Count);
 			Assert.Null(encDec.Handler);
+			Assert.False(encDec.IsOpen);
+			Assert.Throws<ApplicationException>(() => encDec.GenerateRemoteDistribution(Path.Combine(folder, "remote.dat")));
+
+			encDec.Open(path);
+			Assert.Equal(logsKey, encDec.Handler.Keys[EncDecHandler.STR_KEY_FOR_LOGS]);
 		}
 	}
 }
