@@ -177,7 +177,10 @@ namespace CyreZo
 							defkeys = getDefaultKeys();
 							foreach(string keyindx in defkeys.Keys)
 							{
-								handler.Keys.Add(keyindx, defkeys[keyindx]);
+								if(!handler.Keys.Contains(keyindx))
+								{
+									handler.Keys.Add(keyindx, defkeys[keyindx]);
+								}
 							}
 						}
 						if(handler.Hashes.Count == 0)
@@ -189,7 +192,10 @@ namespace CyreZo
 							defhashes = getDefaultHashValues();
 							foreach(string hashindx in defhashes.Keys)
 							{
-								handler.Hashes.Add(hashindx, defhashes[hashindx]);
+								if(!handler.Hashes.Contains(hashindx))
+								{
+									handler.Hashes.Add(hashindx, defhashes[hashindx]);
+								}
 							}
 						}
 						handler.SaveLocalEncryptedCollections(pathOfCollections, handler.Keys, handler.Hashes);

@@ -7,7 +7,7 @@ using System.Collections.Specialized;
 namespace EC.Core.DataStructures
 {
 	/// <summary>
-	/// Entries by name, in the order they were added. A name already held keeps its entry.
+	/// Entries by name, in the order they were added. Adding a name already held throws.
 	/// </summary>
 	public abstract class NamedCollection
 	{
@@ -15,10 +15,7 @@ namespace EC.Core.DataStructures
 
 		protected void add(string name, object entry)
 		{
-			if(!items.Contains(name))
-			{
-				items.Add(name, entry);
-			}
+			items.Add(name, entry);
 		}
 		public bool Contains(string name)
 		{

@@ -36,7 +36,8 @@ namespace CyreZo.Tests
 		{
 			string path = Path.Combine(folder, "plain.xml");
 			File.WriteAllText(path, "<Collections>\n\t<Key Name=\"KeyForPubUse\">" + Convert.ToBase64String(pubKey)
-				+ "</Key>\n\t<Key Name=\"KeyForLogs\">" + Convert.ToBase64String(logsKey) + "</Key>\n</Collections>\n");
+				+ "</Key>\n\t<Key Name=\"KeyForLogs\">" + Convert.ToBase64String(logsKey)
+				+ "</Key>\n\t<Hash Name=\"HashOfMachineId\">held</Hash>\n</Collections>\n");
 			return path;
 		}
 
@@ -102,7 +103,7 @@ namespace CyreZo.Tests
 			Assert.Equal(pubKey, encDec.Handler.Keys[EncDecHandler.STR_KEY_FOR_PUBUSE]);
 			Assert.Equal(logsKey, encDec.Handler.Keys[EncDecHandler.STR_KEY_FOR_LOGS]);
 			Assert.Equal(32, encDec.Handler.Keys[EncDecHandler.STR_KEY_FOR_APPDATA].Length);
-			Assert.True(encDec.Handler.Hashes.Contains(EncDecHandler.STR_HASH_OF_MACHINEID));
+			Assert.Equal("held", encDec.Handler.Hashes[EncDecHandler.STR_HASH_OF_MACHINEID]);
 
 			KeysCollection keys = null;
 			HashesCollection hashes = null;
