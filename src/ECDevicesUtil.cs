@@ -41,8 +41,8 @@ namespace CyreZo
 				ECWin32Lib.GetSystemInfo(ref uSysInfo);
 				// The three numbers are joined with no separator, e.g. type 586, revision 2563,
 				// level 6 give "58625636". Different triples can therefore produce the same text.
-				strCPU = uSysInfo.dwProcessorType.ToString() + uSysInfo.dwProcessorRevision.ToString() 
-					+ uSysInfo.dwProcessorLevel.ToString();
+				strCPU = uSysInfo.dwProcessorType.ToString() + uSysInfo.wProcessorRevision.ToString() 
+					+ uSysInfo.wProcessorLevel.ToString();
 				}catch{}
 			return strCPU;
 		}
@@ -438,8 +438,8 @@ namespace CyreZo
 		public uint dwNumberOfProcessors;
 		public uint dwProcessorType;
 		public uint dwAllocationGranularity;
-		public uint dwProcessorLevel;
-		public uint dwProcessorRevision;
+		public ushort wProcessorLevel;
+		public ushort wProcessorRevision;
 	}
 	[StructLayout(LayoutKind.Explicit)]
 	struct _PROCESSOR_INFO_UNION

@@ -15,7 +15,7 @@
 #define MAP_FIXED_NOREPLACE 0x100000
 #endif
 
-/* SYSTEM_INFO as ECDevicesUtil.cs declares it: ten 32-bit fields. */
+/* SYSTEM_INFO as ECDevicesUtil.cs declares it: eight 32-bit fields, then two 16-bit ones. */
 typedef struct
 {
 	uint32_t dwOemId;
@@ -26,8 +26,8 @@ typedef struct
 	uint32_t dwNumberOfProcessors;
 	uint32_t dwProcessorType;
 	uint32_t dwAllocationGranularity;
-	uint32_t dwProcessorLevel;
-	uint32_t dwProcessorRevision;
+	uint16_t wProcessorLevel;
+	uint16_t wProcessorRevision;
 } SYSTEM_INFO;
 
 /* The value of the first /proc/cpuinfo line whose key is exactly the given one, else 0. */
@@ -67,13 +67,13 @@ void GetSystemInfo(SYSTEM_INFO *info)
 #if defined(__x86_64__) || defined(__i386__)
 	info->dwOemId = 9; /* PROCESSOR_ARCHITECTURE_AMD64 */
 	info->dwProcessorType = 8664;
-	info->dwProcessorLevel = (uint32_t)cpuinfo("cpu family");
-	info->dwProcessorRevision = (uint32_t)(cpuinfo("model") << 8 | cpuinfo("stepping"));
+	info->wProcessorLevel = (uint16_t)cpuinfo("cpu family");
+	info->wProcessorRevision = (uint16_t)(cpuinfo("model") << 8 | cpuinfo("stepping"));
 #else
 	info->dwOemId = 12; /* PROCESSOR_ARCHITECTURE_ARM64 */
 	info->dwProcessorType = (uint32_t)cpuinfo("CPU part");
-	info->dwProcessorLevel = (uint32_t)cpuinfo("CPU architecture");
-	info->dwProcessorRevision = (uint32_t)(cpuinfo("CPU variant") << 8 | cpuinfo("CPU revision"));
+	info->wProcessorLevel = (uint16_t)cpuinfo("CPU architecture");
+	info->wProcessorRevision = (uint16_t)(cpuinfo("CPU variant") << 8 | cpuinfo("CPU revision"));
 #endif
 }
 

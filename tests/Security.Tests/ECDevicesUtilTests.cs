@@ -12,6 +12,8 @@ namespace CyreZo.Tests
 		{
 			Match id = Regex.Match(ECDevicesUtil.GetMachineId(), "^([0-9]+)-(.+)$");
 			Assert.True(id.Success);
+			string cpuinfo = File.ReadAllText("/proc/cpuinfo");
+			Assert.Equal("8664" + (cpuField(cpuinfo, "model") << 8 | cpuField(cpuinfo, "stepping")) + cpuField(cpuinfo, "cpu family"), id.Groups[1].Value);
 
 			bool found = false;
 			foreach(string device in Directory.GetDirectories("/sys/class/net"))
@@ -22,6 +24,11 @@ namespace CyreZo.Tests
 				}
 			}
 			Assert.True(found);
+		}
+
+		private static int cpuField(string cpuinfo, string key)
+		{
+			return int.Parse(Regex.Match(cpuinfo, "^" + key + "\\s*:\\s*([0-9]+)", RegexOptions.Multiline).Groups[1].Value);
 		}
 	}
 }
