@@ -322,7 +322,7 @@ namespace CyreZo
 		}
 		public static string getASCIIString(IntPtr ptrSource, int intOffset, int intCharsToGet)
 		{
-			int intBytesToGet = intCharsToGet * 2;
+			int intBytesToGet = intCharsToGet;
 			byte[] barrMarshal = new byte[intBytesToGet];
 			string strRetVal = "";
 			if(ptrSource != IntPtr.Zero)

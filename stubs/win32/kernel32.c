@@ -79,13 +79,12 @@ void GetSystemInfo(SYSTEM_INFO *info)
 
 /*
  * Zero-filled memory below 2 GiB, as the 32-bit caller narrows pointers to int. The block's
- * length is kept in a 16-byte header before it, and 64 bytes of slack follow its end, since
- * the caller reads a little past the last record.
+ * length is kept in a 16-byte header before it.
  */
 void *LocalAlloc(uint32_t flags, uint32_t bytes)
 {
 	size_t page = (size_t)sysconf(_SC_PAGESIZE);
-	size_t len = ((size_t)bytes + 16 + 64 + page - 1) / page * page;
+	size_t len = ((size_t)bytes + 16 + page - 1) / page * page;
 	uintptr_t at;
 	(void)flags;
 	for(at = 0x10000000; at + len < 0x80000000u; at += 0x100000)
