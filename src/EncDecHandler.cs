@@ -94,7 +94,7 @@ namespace CyreZo
 		/// Loaded collections always replace handler.Keys and handler.Hashes. If loading throws,
 		/// the replacement does not happen.
 		/// </summary>
-		private void loadDefaultCollections(string pathOfCollections, bool plain)
+		private void loadCollections(string pathOfCollections, bool plain)
 		{
 			KeysCollection keysColl = new KeysCollection();
 			HashesCollection hashesColl = new HashesCollection();
@@ -120,7 +120,7 @@ namespace CyreZo
 				
 				if(!opened)
 				{			
-					bool flag = false;
+					bool encryptedNotLoaded = false;
 
 					if(handler == null)
 					{
@@ -139,30 +139,30 @@ namespace CyreZo
 					{
 						// The encrypted form is tried first. The plain form is only tried if that
 						// fails.
-						loadDefaultCollections(pathOfCollections, false);
+						loadCollections(pathOfCollections, false);
 					}
 					catch
 					{
-						flag = true;
+						encryptedNotLoaded = true;
 					}
-					if(flag)
+					if(encryptedNotLoaded)
 					{
 						// A file that is there but loads in neither form makes Open throw, and is
 						// not replaced.
 						try
 						{
-							loadDefaultCollections(pathOfCollections, true);
+							loadCollections(pathOfCollections, true);
 						}
 						catch(System.IO.FileNotFoundException)
 						{
-							flag = true;
+							encryptedNotLoaded = true;
 						}
 					}
 
 					// Defaults are added when there is no file yet, or when the logs key or the
 					// machine-id hash is absent. After that the collections are always rewritten
 					// encrypted, so a plain file becomes encrypted from then on.
-					if(flag 
+					if(encryptedNotLoaded 
 						|| !handler.Keys.Contains(STR_KEY_FOR_LOGS) || !handler.Hashes.Contains(STR_HASH_OF_MACHINEID))
 					{
 						KeysCollection defkeys;
