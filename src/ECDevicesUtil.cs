@@ -77,8 +77,6 @@ namespace CyreZo
 			IP_ADAPTER_INFO uAdapterInfo;
 			string ethMACId = "", cpuIdString = "";
 			
-			buff = IntPtr.Zero;
-
 			try
 			{
 
@@ -322,12 +320,11 @@ namespace CyreZo
 		}
 		public static string getASCIIString(IntPtr ptrSource, int intOffset, int intCharsToGet)
 		{
-			int intBytesToGet = intCharsToGet;
-			byte[] barrMarshal = new byte[intBytesToGet];
+			byte[] barrMarshal = new byte[intCharsToGet];
 			string strRetVal = "";
 			if(ptrSource != IntPtr.Zero)
 			{
-				Marshal.Copy(new IntPtr((int)ptrSource + intOffset), barrMarshal, 0, intBytesToGet);
+				Marshal.Copy(new IntPtr((int)ptrSource + intOffset), barrMarshal, 0, intCharsToGet);
 				strRetVal = Encoding.ASCII.GetString(barrMarshal, 0, barrMarshal.Length);
 			}
 			if(strRetVal.Length > 0)

@@ -60,7 +60,7 @@ namespace CyreZo
 		/// </summary>
 		private byte[] getEntropy()
 		{
-			byte[] barrEntropyFull = new byte[4];
+			byte[] barrEntropyFull;
 			try
 			{
 				// The id is upper-cased before ASCII encoding, so the entropy bytes do not depend
